@@ -199,12 +199,14 @@ internal static partial class Program
         public ushort cbSize;
     }
 
-    [StructLayout(LayoutKind.Explicit)]
+    // Sequential so that blobData lands at offset 12 in a 32-bit process and 16 in a 64-bit one.
+    [StructLayout(LayoutKind.Sequential)]
     private struct PropVariant
     {
-        [FieldOffset(0)] public ushort vt;
-        [FieldOffset(8)] public uint blobSize;
-        [FieldOffset(16)] public IntPtr blobData;
+        public ushort vt;
+        public ushort wReserved1, wReserved2, wReserved3;
+        public uint blobSize;
+        public IntPtr blobData;
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -282,7 +284,11 @@ internal static partial class Program
             watcher.IsBackground = true;
             watcher.Start();
 
-            ThreadStart captureMain = delegate() { RunCapture(pid); };
+            Exception captureError = null;
+            ThreadStart captureMain = delegate()
+            {
+                try { RunCapture(pid); } catch (Exception ex) { captureError = ex; }
+            };
             Thread capture = new Thread(captureMain);
             // Background threads let the process exit as soon as Main returns, without waiting for
             // the blocked stdin reader.
@@ -290,8 +296,9 @@ internal static partial class Program
             capture.SetApartmentState(ApartmentState.MTA);
             capture.Start();
             // Main returns, and the process exits, only after capture has stopped or failed.
-            // Exceptions thrown inside RunCapture are not caught by this try.
+            // An exception from RunCapture is rethrown here and reported by the catch below.
             capture.Join();
+            if (captureError != null) throw captureError;
         }
         catch (Exception ex)
         {
@@ -473,12 +480,16 @@ internal static partial class Program
         hr = client.SetEventHandle(eventHandle);
         if (hr < 0)
         {
+            CloseHandle(eventHandle);
+            Marshal.ReleaseComObject(captureClient);
             throw new COMException("SetEventHandle failed", hr);
         }
 
         hr = client.Start();
         if (hr < 0)
         {
+            CloseHandle(eventHandle);
+            Marshal.ReleaseComObject(captureClient);
             throw new COMException("IAudioClient.Start failed", hr);
         }
 

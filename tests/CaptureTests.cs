@@ -72,8 +72,9 @@ public sealed class CaptureTests : IDisposable
     {
         Result result = Run("--pid 999999999", Wav(1, 44100, Tone), 0);
 
-        Assert.Contains("Could not start process loopback for pid 999999999.", result.Stderr);
-        Assert.NotEqual(0, result.ExitCode);
+        Assert.Contains("AppAudioCapture: Could not start process loopback for pid 999999999.", result.Stderr);
+        Assert.DoesNotContain("Unhandled", result.Stderr);
+        Assert.Equal(1, result.ExitCode);
     }
 
     [Theory]
