@@ -285,11 +285,10 @@ internal static partial class Program
             watcher.Start();
 
             Exception captureError = null;
-            ThreadStart captureMain = delegate()
+            Thread capture = new Thread(delegate()
             {
                 try { RunCapture(pid); } catch (Exception ex) { captureError = ex; }
-            };
-            Thread capture = new Thread(captureMain);
+            });
             // Background threads let the process exit as soon as Main returns, without waiting for
             // the blocked stdin reader.
             capture.IsBackground = true;
@@ -493,8 +492,7 @@ internal static partial class Program
             throw new COMException("IAudioClient.Start failed", hr);
         }
 
-        Stream stdoutStream = Console.OpenStandardOutput();
-        BinaryWriter output = new BinaryWriter(stdoutStream);
+        BinaryWriter output = new BinaryWriter(Console.OpenStandardOutput());
 
         // Header: magic(4) version(u32) sampleRate(u32) channels(u32) u32 value 1
         output.Write(new byte[] { (byte)'V', (byte)'C', (byte)'A', (byte)'C' });
