@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -497,7 +496,7 @@ internal static partial class Program
         // Header: magic(4) version(u32) sampleRate(u32) channels(u32) u32 value 1
         output.Write(new byte[] { (byte)'V', (byte)'C', (byte)'A', (byte)'C' });
         output.Write((uint)1);
-        output.Write((uint)format.nSamplesPerSec);
+        output.Write(format.nSamplesPerSec);
         output.Write((uint)format.nChannels);
         output.Write((uint)1);
         output.Flush();
